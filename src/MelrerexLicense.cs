@@ -90,12 +90,8 @@ public static class MelrerexLicense
         }
     }
 
-    private static string StatePath(string product)
-    {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Melrerex");
-        Directory.CreateDirectory(folder);
-        return Path.Combine(folder, product + ".json");
-    }
+    private static string StatePath(string product) =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Melrerex", product + ".json");
 
     private static LicenseState? Load(string product)
     {
@@ -103,5 +99,10 @@ public static class MelrerexLicense
         return File.Exists(path) ? JsonSerializer.Deserialize<LicenseState>(File.ReadAllText(path)) : null;
     }
 
-    private static void Save(string product, LicenseState state) => File.WriteAllText(StatePath(product), JsonSerializer.Serialize(state));
+    private static void Save(string product, LicenseState state)
+    {
+        var path = StatePath(product);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(state));
+    }
 }
